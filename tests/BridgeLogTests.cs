@@ -4,12 +4,8 @@ using Xunit;
 
 namespace TTInteractive.Tests
 {
-    public class BridgeLogTests : IDisposable
+    public class BridgeLogTests : TempFolder
     {
-        readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose() { Directory.Delete(folder, true); }
-
         [Fact]
         public void LinesGoToBridgeLogWhichRotatesBeforePassingOneMebibyte()
         {

@@ -7,12 +7,8 @@ using Xunit;
 
 namespace TTInteractive.Tests
 {
-    public class EndToEndTests : IDisposable
+    public class EndToEndTests : TempFolder
     {
-        readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose() { Directory.Delete(folder, true); }
-
         static string Read(string path)
         {
             try
@@ -56,8 +52,9 @@ namespace TTInteractive.Tests
                     Assert.Equal("game-1", lines[0]);
                     Assert.Matches("^[0-9a-f]{32}$", lines[1]);
                     Assert.Equal("5", lines[2]);
-                    Assert.Contains("Gift Lion from unknown x1 unitCoins=7 ignored (unmapped)", Read(log));
-                    Assert.Contains("Ignored oversized message", Read(log));
+                    var logged = Read(log);
+                    Assert.Contains("Gift Lion from unknown x1 unitCoins=7 ignored (unmapped)", logged);
+                    Assert.Contains("Ignored oversized message", logged);
                 }
                 finally { bridge.Kill(); bridge.WaitForExit(); }
             }

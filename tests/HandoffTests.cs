@@ -5,19 +5,24 @@ using Xunit;
 
 namespace TTInteractive.Tests
 {
-    public class HandoffTests : IDisposable
+    public class HandoffTests : TempFolder
     {
-        readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         readonly List<string> log = new List<string>();
         readonly Handoff handoff;
 
         public HandoffTests() { handoff = new Handoff(folder, log.Add); }
 
-        public void Dispose() { Directory.Delete(folder, true); }
-
         string Ready { get { return Path.Combine(folder, "action.ready"); } }
 
         void Session(string token) { File.WriteAllText(Path.Combine(folder, "session.txt"), token + "\r\n"); }
+
+        // a1 goes out to action.ready at once, so a2 waits in the queue behind it.
+        void DeliverOneAndQueueAnother()
+        {
+            Session("s1");
+            handoff.Enqueue("a1", 1);
+            handoff.Enqueue("a2", 2);
+        }
 
         [Fact]
         public void ActionGoesToActionReadyUnderTheFreshSession()
@@ -42,9 +47,7 @@ namespace TTInteractive.Tests
         [Fact]
         public void SecondActionWaitsUntilTheGameRemovesActionReady()
         {
-            Session("s1");
-            handoff.Enqueue("a1", 1);
-            handoff.Enqueue("a2", 2);
+            DeliverOneAndQueueAnother();
             handoff.Pump();
             Assert.Equal("s1\na1\n1\n", File.ReadAllText(Ready));
             File.Delete(Ready);
@@ -55,9 +58,7 @@ namespace TTInteractive.Tests
         [Fact]
         public void QueuedActionIsDroppedWhenTheSessionChanges()
         {
-            Session("s1");
-            handoff.Enqueue("a1", 1);
-            handoff.Enqueue("a2", 2);
+            DeliverOneAndQueueAnother();
             Session("s2");
             File.Delete(Ready);
             handoff.Pump();
@@ -68,9 +69,7 @@ namespace TTInteractive.Tests
         [Fact]
         public void StopCancelsWhatIsQueued()
         {
-            Session("s1");
-            handoff.Enqueue("a1", 1);
-            handoff.Enqueue("a2", 2);
+            DeliverOneAndQueueAnother();
             handoff.Stop();
             File.Delete(Ready);
             handoff.Pump();

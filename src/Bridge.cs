@@ -310,9 +310,13 @@ namespace TTInteractive
                 var end = Field(data, "repeatEnd") as bool?;
                 if (end == null || !end.GetValueOrDefault()) { log(trace + " waiting for streak end"); return; }
             }
-            var id = Guid.NewGuid().ToString("N");
-            log(trace + " action=" + id);
-            enqueue(id, unitCoins);
+            // Each unit of the repeat count becomes its own action with the unit's coins.
+            for (var unit = 0; unit < count; unit++)
+            {
+                var id = Guid.NewGuid().ToString("N");
+                log(trace + " action=" + id);
+                enqueue(id, unitCoins);
+            }
         }
     }
 

@@ -17,11 +17,11 @@ namespace TTInteractive.Tests
         static string Gift(string data) { return "{\"event\":\"gift\",\"data\":{" + data + "}}"; }
 
         [Fact]
-        public void MappedGiftHandsOneActionWithItsUnitCoins()
+        public void MappedGiftHandsOneActionPerUnitWithItsUnitCoins()
         {
             gifts.Receive(Gift("\"giftName\":\"rOSE\",\"repeatCount\":3,\"giftType\":2,\"diamondCount\":7"));
-            Assert.Equal(new[] { 7 }, actions);
-            Assert.Contains("Gift rOSE from unknown x3 unitCoins=7 action=", log[0]);
+            Assert.Equal(new[] { 7, 7, 7 }, actions);
+            Assert.Equal(3, log.FindAll(line => line.StartsWith("Gift rOSE from unknown x3 unitCoins=7 action=")).Count);
         }
 
         [Fact]

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace TTInteractive
 {
@@ -189,7 +189,7 @@ namespace TTInteractive
 
         static string MutexName(string directory)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
                 return "Local\\TTInteractive.Palworld." + BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(directory.ToUpperInvariant()))).Replace("-", "");
         }
 
@@ -246,7 +246,7 @@ namespace TTInteractive
         /// <summary>
         /// The JSON length limit matches the 1 MiB frame cap in Bridge.
         /// </summary>
-        readonly System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1048576 };
+        readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
 
         internal Gifts(Settings settings, Action<string> log, Action<string, int> enqueue)
         {
@@ -270,7 +270,7 @@ namespace TTInteractive
         static int Number(object value, int fallback)
         {
             int result;
-            return int.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result) && result >= 0 ? result : fallback;
+            return int.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out result) && result >= 0 ? result : fallback;
         }
 
         internal void Receive(string frame)
@@ -297,7 +297,7 @@ namespace TTInteractive
             // When both the root and giftDetails carry diamondCount, the smaller parsed value
             // wins. Root 5 and details 1 give 1, and an unparseable root value gives 0.
             if (rootValue != null && detailValue != null) unitCoins = Math.Min(unitCoins, Number(detailValue, 0));
-            var trace = "Gift " + BridgeLog.Field(giftName) + " from " + BridgeLog.Field(gifter) + " x" + count + " unitCoins=" + unitCoins.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var trace = "Gift " + BridgeLog.Field(giftName) + " from " + BridgeLog.Field(gifter) + " x" + count + " unitCoins=" + unitCoins.ToString(CultureInfo.InvariantCulture);
             // Names match case-insensitively. A gift with no name never matches, because GiftName
             // is never empty.
             if (!settings.Enabled || !string.Equals(settings.GiftName, giftName, StringComparison.OrdinalIgnoreCase))
@@ -322,7 +322,7 @@ namespace TTInteractive
 
     sealed class Handoff
     {
-        static readonly System.Text.RegularExpressions.Regex Token = new System.Text.RegularExpressions.Regex(@"\A[A-Za-z0-9_-]{1,64}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        static readonly Regex Token = new Regex(@"\A[A-Za-z0-9_-]{1,64}\z", RegexOptions.CultureInvariant);
         readonly string sessionPath;
         readonly string readyPath;
         readonly string tempPath;
@@ -409,7 +409,7 @@ namespace TTInteractive
             var ticket = waiting.Dequeue();
             try
             {
-                var text = ticket.Session + "\n" + ticket.Id + "\n" + ticket.UnitCoins.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n";
+                var text = ticket.Session + "\n" + ticket.Id + "\n" + ticket.UnitCoins.ToString(CultureInfo.InvariantCulture) + "\n";
                 // The file is written under a temporary name and then renamed, so action.ready
                 // appears with its full contents. The rename also throws if action.ready already
                 // exists.

@@ -79,10 +79,8 @@ namespace TTInteractive
         internal void Write(string message)
         {
             var line = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + " " + message + Environment.NewLine;
-            var lockTaken = false;
-            try
+            lock (gate)
             {
-                Monitor.Enter(gate, ref lockTaken);
                 // Writing to the console inside the lock keeps lines from different threads from
                 // interleaving.
                 Console.Write(line);
@@ -100,10 +98,6 @@ namespace TTInteractive
                 }
                 catch (IOException error) { Console.Error.WriteLine("Log unavailable: " + error.Message); }
                 catch (UnauthorizedAccessException error) { Console.Error.WriteLine("Log unavailable: " + error.Message); }
-            }
-            finally
-            {
-                if (lockTaken) Monitor.Exit(gate);
             }
         }
 
@@ -367,10 +361,8 @@ namespace TTInteractive
 
         internal void Enqueue(string id, int unitCoins)
         {
-            bool taken = false;
-            try
+            lock (waiting)
             {
-                Monitor.Enter(waiting, ref taken);
                 // The session is captured when the action arrives, and an action with no current
                 // session is skipped rather than queued.
                 var session = ReadSession();
@@ -378,20 +370,16 @@ namespace TTInteractive
                 waiting.Enqueue(new Ticket { Session = session, Id = id, UnitCoins = unitCoins });
                 Publish(session);
             }
-            finally { if (taken) Monitor.Exit(waiting); }
         }
 
         internal void Pump()
         {
-            bool taken = false;
-            try
+            lock (waiting)
             {
-                Monitor.Enter(waiting, ref taken);
                 // This runs every 50 ms from the timer, so queued tickets go out once action.ready
                 // is removed or get dropped when the session changes or goes stale.
                 if (waiting.Count > 0) Publish(ReadSession());
             }
-            finally { if (taken) Monitor.Exit(waiting); }
         }
 
         /// <summary>
@@ -423,13 +411,10 @@ namespace TTInteractive
 
         internal void Stop()
         {
-            bool taken = false;
-            try
+            lock (waiting)
             {
-                Monitor.Enter(waiting, ref taken);
                 while (waiting.Count > 0) log("Action " + waiting.Dequeue().Id + " cancelled: bridge stopped");
             }
-            finally { if (taken) Monitor.Exit(waiting); }
         }
     }
 }

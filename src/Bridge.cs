@@ -118,7 +118,7 @@ namespace TTInteractive
 
     static class Bridge
     {
-        const int MaxFrameBytes = 1048576;
+        internal const int MaxFrameBytes = 1048576;
         static readonly Encoding Utf8 = new UTF8Encoding(false, true);
 
         static async Task ReadMessages(ClientWebSocket socket, Gifts gifts, Action<string> log, CancellationToken stop)
@@ -189,10 +189,9 @@ namespace TTInteractive
 
         static int Run(string directory, Action<string> log)
         {
-            Settings settings;
             var configPath = Path.Combine(directory, "config.ini");
             // A missing config.ini leaves every default in place.
-            settings = Settings.Parse(File.Exists(configPath) ? File.ReadAllLines(configPath) : new string[0], log);
+            var settings = Settings.Parse(File.Exists(configPath) ? File.ReadAllLines(configPath) : new string[0], log);
             if (!settings.Enabled) { log("Disabled in config.ini"); return 0; }
             var handoff = new Handoff(directory, log);
             var gifts = new Gifts(settings, log, handoff.Enqueue);
@@ -240,7 +239,7 @@ namespace TTInteractive
         /// <summary>
         /// The JSON length limit matches the 1 MiB frame cap in Bridge.
         /// </summary>
-        readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
+        readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = Bridge.MaxFrameBytes };
 
         internal Gifts(Settings settings, Action<string> log, Action<string, int> enqueue)
         {
@@ -272,7 +271,7 @@ namespace TTInteractive
             IDictionary<string, object> envelope;
             try { envelope = json.DeserializeObject(frame) as IDictionary<string, object>; }
             catch (ArgumentException) { log("Ignored invalid JSON"); return; }
-        catch (InvalidOperationException) { log("Ignored invalid JSON"); return; }
+            catch (InvalidOperationException) { log("Ignored invalid JSON"); return; }
             // A frame that is not a JSON object yields a null envelope, which falls through here
             // as a non-gift.
             if (Name(envelope, "event") != "gift") return;
@@ -302,7 +301,7 @@ namespace TTInteractive
             if ((giftType == 1 || giftType == -1) && data.ContainsKey("repeatEnd"))
             {
                 var end = Field(data, "repeatEnd") as bool?;
-                if (end == null || !end.GetValueOrDefault()) { log(trace + " waiting for streak end"); return; }
+                if (end != true) { log(trace + " waiting for streak end"); return; }
             }
             // Each unit of the repeat count becomes its own action with the unit's coins.
             for (var unit = 0; unit < count; unit++)
